@@ -1,0 +1,7 @@
+namespace Prirenix.Mobile
+{
+    /// <summary>
+    /// Uses the sender-plus-args event shape, with page details in PageArgs.
+    /// </summary>
+    public delegate void PageHandler(object sender, PageArgs e);
+}
