@@ -231,7 +231,7 @@ namespace Prirenix.Core
 				Configuration newConfiguration = server.FetchConfiguration();
 				user = newConfiguration.GetUser(username);
 				// NOTE: We have to override the password because it's not part the configuration
-				user.Password = BCrypt.Net.BCrypt.HashPassword(password, BCrypt.Net.SaltRevision.Revision2B);
+				user.Password = BCrypt.Net.BCrypt.HashPassword(password, BCrypt.Net.BCrypt.GenerateSalt(10, 'b'));
 				Username = username;
 				// User must be set before Configuration, because the setter swaps in the new
 				// configuration's user object and copies this password onto it.
@@ -268,7 +268,7 @@ namespace Prirenix.Core
 			// NOTE: We have to override the password because it's not part the configuration
 			var configuration = operation.Configuration;
 			operation.User = configuration.GetUser(server.Username);
-			operation.User.Password = BCrypt.Net.BCrypt.HashPassword(server.PlainPassword, BCrypt.Net.SaltRevision.Revision2B);
+			operation.User.Password = BCrypt.Net.BCrypt.HashPassword(server.PlainPassword, BCrypt.Net.BCrypt.GenerateSalt(10, 'b'));
 			operation.Username = server.Username;
 			operation.MasterServer = operation.GetMasterServer();
 			operation.MasterServer.Username = server.Username;
