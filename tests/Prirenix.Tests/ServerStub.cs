@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Prirenix.Core;
+
+namespace Prirenix.Tests
+{
+    /// <summary>
+    /// The operation server's stand-in (stubs/Server) run as its own process on a free loopback
+    /// port, serving the test data under a new operation uid.
+    /// </summary>
+    public sealed class ServerStub : IDisposable
+    {
+        readonly Process process;
+        public string Uid { get; } = Guid.NewGuid().ToString("N");
+        public string Root { get; }
+        public string Address => Root + Uid + "/";
+
+        public ServerStub(Action<JObject> edit = null)
+        {
+            var data = TestData.Load();
+            data["configuration"]["Uid"] = Uid;
+            edit?.Invoke(data);
+            var file = Path.Combine(Globals.DataDir, Uid + ".json");
+            File.WriteAllText(file, data.ToString());
+
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            Root = string.Format("http://127.0.0.1:{0}/operations/", port);
+
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Prirenix.Server.exe");
+            process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", exe, file, port))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            var line = process.StandardOutput.ReadLine();
+            if (line == null || !line.StartsWith("Listening"))
+                throw new InvalidOperationException("The server stand-in did not start: " + line);
+            new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A client of this server, as a device logged in as the given user.</summary>
+        public Server Client(string username, string password) =>
+            new Server(new Uri(Address)) { Username = username, PlainPassword = password };
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
+        }
+
+        public static void Eventually(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    throw new TimeoutException("The condition was not met in time.");
+                Thread.Sleep(100);
+            }
+        }
+    }
+}
