@@ -20,6 +20,7 @@ namespace Prirenix.Tests
         {
             Globals.DataDir = Path.Combine(Path.GetTempPath(), "prirenix-tests-" + Guid.NewGuid().ToString("N"));
             Globals.Initialize();
+            Plugin.Settings.CrossSettings.FilePath = Path.Combine(Globals.DataDir, "settings.json");
         }
 
         public static string DataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "operation.json");
