@@ -23,9 +23,6 @@ namespace Prirenix.Stubs
         /// <summary>Usage: Prirenix.Server.exe DATA.json PORT</summary>
         public static void Main(string[] args)
         {
-            // The server keeps its copy of the operation in a folder of its own.
-            Globals.DataDir = Path.Combine(Path.GetTempPath(), "prirenix-server-" + Guid.NewGuid().ToString("N"));
-            Globals.Initialize();
             new Program(args[0]).Serve(int.Parse(args[1]));
         }
 
@@ -45,9 +42,14 @@ namespace Prirenix.Stubs
             var data = JObject.Parse(File.ReadAllText(dataFile));
             var configuration = data["configuration"].ToObject<Configuration>();
             if (store == null)
-                store = new Operation(configuration);
-            else
-                store.Configuration = configuration;
+            {
+                // The server keeps its copy of the operation, with the scans it was given, in a
+                // folder of its own for that operation, so they outlast a restart.
+                Globals.DataDir = Path.Combine(Path.GetTempPath(), "prirenix-server-" + configuration.Uid);
+                Globals.Initialize();
+                store = File.Exists(Operation.FormatFilename(configuration.Uid)) ? Operation.Open(configuration.Uid) : new Operation(configuration);
+            }
+            store.Configuration = configuration;
             store.Save();
             passwords = data["passwords"].ToObject<Dictionary<string, string>>();
             foreach (var ticket in data["tickets"].ToObject<List<Ticket>>())

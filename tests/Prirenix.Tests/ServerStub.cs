@@ -15,7 +15,9 @@ namespace Prirenix.Tests
     /// </summary>
     public sealed class ServerStub : IDisposable
     {
-        readonly Process process;
+        Process process;
+        readonly string file;
+        readonly int port;
         public string Uid { get; } = Guid.NewGuid().ToString("N");
         public string Root { get; }
         public string Address => Root + Uid + "/";
@@ -25,15 +27,21 @@ namespace Prirenix.Tests
             var data = TestData.Load();
             data["configuration"]["Uid"] = Uid;
             edit?.Invoke(data);
-            var file = Path.Combine(Globals.DataDir, Uid + ".json");
+            file = Path.Combine(Globals.DataDir, Uid + ".json");
             File.WriteAllText(file, data.ToString());
 
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
-            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            port = ((IPEndPoint)socket.LocalEndpoint).Port;
             socket.Stop();
             Root = string.Format("http://127.0.0.1:{0}/operations/", port);
 
+            Start();
+        }
+
+        /// <summary>Starts the server (again, after Stop, with the scans it kept).</summary>
+        public void Start()
+        {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Prirenix.Server.exe");
             process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", exe, file, port))
             {
@@ -50,7 +58,9 @@ namespace Prirenix.Tests
         public Server Client(string username, string password) =>
             new Server(new Uri(Address)) { Username = username, PlainPassword = password };
 
-        public void Dispose()
+        public void Dispose() => Stop();
+
+        public void Stop()
         {
             if (!process.HasExited)
                 process.Kill();

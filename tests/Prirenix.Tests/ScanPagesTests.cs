@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using Prirenix.Core;
+using Prirenix.Mobile;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Prirenix.Tests
+{
+    public class ScanPagesTests
+    {
+        /// <summary>The app with the server's operation open as anna, at Saturday's north entrance.</summary>
+        static void OpenInMode(ServerStub server, bool fresh = true)
+        {
+            Ui.Start(fresh);
+            if (fresh)
+                new OperationManager().ImportOperation(server.Client("anna", "letmein"), progress => { }).Dispose();
+            Ui.Start(fresh: false);
+            Ui.Do("tap Test Festival", "type password letmein", "tap Log in", "wait <Start>",
+                "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
+        }
+
+        static ScanResult Result =>
+            ((ScanPageBase)((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage).Result;
+
+        static void Scan(string code, string shows) => Ui.Do("type code " + code, "enter code", "wait " + shows);
+
+        [Fact]
+        public void ScanWithTheHardwareScanner()
+        {
+            var console = Console.Out;
+            var said = new StringWriter();
+            using (var server = new ServerStub())
+            {
+                OpenInMode(server);
+                Console.SetOut(said);
+                try
+                {
+                    Scan("VALID1", "Valid");
+                    Assert.Contains("(succes)", Ui.Screen);
+                    Assert.Equal(Color.Lime, Result.Color);
+                    Assert.DoesNotContain("vibrates", said.ToString());
+                    Scan("VALID1", "Already seen");
+                    Scan("NOSUCHCODE", "Unknown");
+                    Scan("INVALID", "Ticket invalid");
+                    Scan("OTHERDAY", "Not allowed");
+                    Scan("MEMBER", "Valid");
+                    Assert.Equal(Color.Blue, Result.Color);
+                    Ui.Do("type code", "enter code");
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                var lines = said.ToString().Split('\n');
+                Assert.Equal(6, lines.Count(line => line.Contains("the speaker plays")));
+                Assert.Equal(4, lines.Count(line => line.Contains("the device vibrates")));
+                var client = server.Client("boss", "secret");
+                Assert.Equal(6, client.FetchScans(0, 100).Scans.Count);
+
+                server.Stop();
+                Scan("VALID2", "Valid");
+                server.Start();
+                ServerStub.Eventually(() => client.FetchScans(0, 100).Scans.Any(s => s.Code == "VALID2"));
+            }
+        }
+
+        [Fact]
+        public void ScanWithTheCamera()
+        {
+            using (var server = new ServerStub())
+            {
+                OpenInMode(server);
+                Ui.Do("tap Camera", "tap Scan", "wait (camera: reading codes)", "camera VALID1", "wait Valid");
+                Assert.Contains("<Hardware>", Ui.Screen);
+                Assert.Equal(Color.Lime, Result.Color);
+                Ui.Do("tap Hardware");
+                Assert.Contains("{code:", Ui.Screen);
+
+                Ui.Do("tap Camera");
+                OpenInMode(server, fresh: false);
+                Assert.Contains("<Hardware>", Ui.Screen);
+            }
+        }
+
+        [Fact]
+        public void TicketDetailsAndLinkedTickets()
+        {
+            using (var server = new ServerStub())
+            {
+                OpenInMode(server);
+                Scan("TARGET", "Valid");
+                Scan("TARGET", "Already seen");
+                Ui.Do("tap Details");
+                var screen = Ui.Screen;
+                Assert.Contains("* Code: TARGET", screen);
+                Assert.Contains("* Product: Day ticket", screen);
+                Assert.Contains("<Scan (off)>", screen);
+                Assert.DoesNotContain("Scannable until", screen);
+                Assert.True(screen.IndexOf("Already seen", screen.IndexOf("-- Scans")) < screen.LastIndexOf("Valid"));
+
+                Ui.Do("tap Original ticket");
+                Assert.Contains("* Code: ORIGINAL", Ui.Screen);
+                Assert.Contains("* Target ticket: TARGET", Ui.Screen);
+                Ui.Do("tap Dismiss", "tap Dismiss");
+                Assert.StartsWith("== Scan ==", Ui.Screen);
+
+                Scan("EXPIRED", "Ticket invalid");
+                Ui.Do("tap Details");
+                Assert.Contains("* Scannable until: ", Ui.Screen);
+            }
+        }
+
+        [Fact]
+        public void FindAConsumerAndScanFromTheirDetails()
+        {
+            using (var server = new ServerStub())
+            {
+                OpenInMode(server);
+                Ui.Do("menu", "tap Find", "type search anna smith", "enter search");
+                Assert.Contains("* Anna Smith: VALID1", Ui.Screen);
+                Assert.DoesNotContain("Anna Jones", Ui.Screen);
+
+                Ui.Do("tap Anna Smith");
+                Assert.Contains("* Consumer: Anna Smith", Ui.Screen);
+                Ui.Do("tap Scan", "wait Result: Valid");
+                Assert.Contains("<Scan (off)>", Ui.Screen);
+                Ui.Do("tap Dismiss", "type search", "enter search");
+                Assert.DoesNotContain("* Anna", Ui.Screen);
+            }
+        }
+    }
+}
