@@ -25,15 +25,15 @@ namespace Prirenix.Mobile {
       Master = masterPage;
       Detail = new ContentPage();
 
-      MessagingCenter.Subscribe<MasterPage, Session>(this, "Session", OnSession);
-      MessagingCenter.Subscribe<MasterPage, Entrance>(this, "Entrance", OnEntrance);
-      MessagingCenter.Subscribe<MasterPage, bool>(this, "IgnoreTimeSlots",  OnIgnoreTimeSlots);
-      MessagingCenter.Subscribe<MasterPage>(this, "ScanPage", OnScanPage);
-      MessagingCenter.Subscribe<MasterPage>(this, "FindPage", OnFindPage);
-      MessagingCenter.Subscribe<MasterPage>(this, "StatsPage", OnStatsPage);
-      MessagingCenter.Subscribe<MasterPage>(this, "OperationsPage", OnOperationsPage);
-      MessagingCenter.Subscribe<MasterPage>(this, "HealthPage", OnHealthPage);
-      MessagingCenter.Subscribe<MasterPage>(this, "Support", OnSupportPage);
+      MessagingCenter.Subscribe<MasterPage, Session>(this, "Session", OnSession, masterPage);
+      MessagingCenter.Subscribe<MasterPage, Entrance>(this, "Entrance", OnEntrance, masterPage);
+      MessagingCenter.Subscribe<MasterPage, bool>(this, "IgnoreTimeSlots",  OnIgnoreTimeSlots, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "ScanPage", OnScanPage, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "FindPage", OnFindPage, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "StatsPage", OnStatsPage, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "OperationsPage", OnOperationsPage, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "HealthPage", OnHealthPage, masterPage);
+      MessagingCenter.Subscribe<MasterPage>(this, "Support", OnSupportPage, masterPage);
 
       IsPresentedChanged += OnPresentedChanged;
     }

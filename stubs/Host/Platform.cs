@@ -27,6 +27,8 @@ namespace Prirenix.Host
             Device.PlatformServices = platform;
             Device.Info = new Info();
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+            // Awaits on the main thread come back to it, as on the device.
+            SynchronizationContext.SetSynchronizationContext(new MainThreadContext(platform));
             return platform;
         }
 
@@ -83,6 +85,16 @@ namespace Prirenix.Host
                 if (!callback())
                     timer.Dispose();
             }), null, interval, interval);
+        }
+
+        class MainThreadContext : SynchronizationContext
+        {
+            readonly Platform platform;
+
+            public MainThreadContext(Platform platform) { this.platform = platform; }
+
+            public override void Post(SendOrPostCallback callback, object state) =>
+                platform.BeginInvokeOnMainThread(() => callback(state));
         }
 
         class TimerTicker : Ticker

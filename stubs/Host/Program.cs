@@ -22,6 +22,8 @@ namespace Prirenix.Host
         static readonly Dictionary<string, Action> toggles = new Dictionary<string, Action>();
         static string shown;
         static List<Page> appeared = new List<Page>();
+        static List<Page> rendered = new List<Page>();
+        static Page root;
 
         static Program()
         {
@@ -60,6 +62,7 @@ namespace Prirenix.Host
             Platform = Platform.Init();
             alerts.Clear();
             appeared.Clear();
+            rendered.Clear();
             App.Version = typeof(App).Assembly.GetName().Version.ToString();
             App.Security = security;
             var app = new App();
@@ -173,14 +176,15 @@ namespace Prirenix.Host
             return app.MainPage.SendBackButtonPressed() ? null : "Nothing to go back to";
         }
 
-        /// <summary>Waits, handling the main thread's work, until a text shows (30 seconds at most).</summary>
+        /// <summary>Waits, handling the main thread's work, until a text shows (a minute at most, as
+        /// a sync takes up to half of that).</summary>
         static string Wait(string text)
         {
-            var until = DateTime.UtcNow.AddSeconds(30);
+            var until = DateTime.UtcNow.AddSeconds(60);
             while (!Screen().Contains(text))
             {
                 if (DateTime.UtcNow > until)
-                    return "Still not shown after 30 s: " + text;
+                    return "Still not shown after 60 s: " + text;
                 Platform.RunOne(100);
             }
             return null;
@@ -194,29 +198,49 @@ namespace Prirenix.Host
             return page as MasterDetailPage;
         }
 
-        /// <summary>The pages shown: the open menu first, then the page in front.</summary>
+        /// <summary>
+        /// The pages shown: the open menu first, then the page in front. Like a renderer, the
+        /// host enables the platform for the pages (and their containers) on the screen only.
+        /// </summary>
         static List<Page> Pages()
         {
             var pages = new List<Page>();
+            var containers = new List<Page>();
             var app = Application.Current;
-            var page = app?.MainPage.Navigation.ModalStack.LastOrDefault() ?? app?.MainPage;
-            while (page != null)
+            // A new main page takes the whole screen, modal pages too, as the platform sets it.
+            if (app?.MainPage != root)
             {
-                page.IsPlatformEnabled = true;
-                if (page is NavigationPage navigation)
-                    page = navigation.CurrentPage;
-                else if (page is MasterDetailPage flyout)
+                root = app?.MainPage;
+                while (root?.Navigation.ModalStack.Count > 0)
+                    root.Navigation.PopModalAsync(false);
+            }
+            var roots = app?.MainPage == null ? new List<Page>() : new[] { app.MainPage }.Concat(app.MainPage.Navigation.ModalStack).ToList();
+            foreach (var root in roots)
+            {
+                var page = root;
+                while (page != null)
                 {
-                    if (flyout.IsPresented)
-                        pages.Add(flyout.Master);
-                    page = flyout.Detail;
-                }
-                else
-                {
-                    pages.Add(page);
-                    page = null;
+                    containers.Add(page);
+                    page.IsPlatformEnabled = true;
+                    if (page is NavigationPage navigation)
+                        page = navigation.CurrentPage;
+                    else if (page is MasterDetailPage flyout)
+                    {
+                        if (flyout.IsPresented && root == roots.Last())
+                            pages.Add(flyout.Master);
+                        page = flyout.Detail;
+                    }
+                    else
+                    {
+                        if (root == roots.Last())
+                            pages.Add(page);
+                        page = null;
+                    }
                 }
             }
+            containers.AddRange(pages);
+            rendered.Except(containers).ToList().ForEach(gone => gone.IsPlatformEnabled = false);
+            rendered = containers;
             return pages;
         }
 
@@ -245,7 +269,7 @@ namespace Prirenix.Host
                     Describe(page, view, lines);
             }
             foreach (var alert in alerts)
-                lines.Add(string.Format("!! {0}: {1} [{2}]{3}", alert.Title, alert.Message, alert.Accept, alert.Cancel == null ? "" : " [" + alert.Cancel + "]"));
+                lines.Add(string.Format("!! {0}: {1} {2}", alert.Title, alert.Message, string.Concat(new[] { alert.Accept, alert.Cancel }.Where(b => b != null).Select(b => "[" + b + "]"))));
             return string.Join(Environment.NewLine, lines);
         }
 

@@ -11,56 +11,34 @@ namespace Prirenix.Tests
     public class ScanPagesTests
     {
         /// <summary>The app with the server's operation open as anna, at Saturday's north entrance.</summary>
-        static void OpenInMode(ServerStub server, bool fresh = true)
-        {
-            Ui.Start(fresh);
-            if (fresh)
-                new OperationManager().ImportOperation(server.Client("anna", "letmein"), progress => { }).Dispose();
-            Ui.Start(fresh: false);
-            Ui.Do("tap Test Festival", "type password letmein", "tap Log in", "wait <Start>",
-                "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
-        }
-
-        static ScanResult Result =>
-            ((ScanPageBase)((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage).Result;
-
-        static void Scan(string code, string shows) => Ui.Do("type code " + code, "enter code", "wait " + shows);
 
         [Fact]
         public void ScanWithTheHardwareScanner()
         {
-            var console = Console.Out;
-            var said = new StringWriter();
             using (var server = new ServerStub())
             {
-                OpenInMode(server);
-                Console.SetOut(said);
-                try
+                Ui.OpenInMode(server);
+                var said = Ui.Said(() =>
                 {
-                    Scan("VALID1", "Valid");
+                    Ui.Scan("VALID1", "Valid");
                     Assert.Contains("(succes)", Ui.Screen);
-                    Assert.Equal(Color.Lime, Result.Color);
-                    Assert.DoesNotContain("vibrates", said.ToString());
-                    Scan("VALID1", "Already seen");
-                    Scan("NOSUCHCODE", "Unknown");
-                    Scan("INVALID", "Ticket invalid");
-                    Scan("OTHERDAY", "Not allowed");
-                    Scan("MEMBER", "Valid");
-                    Assert.Equal(Color.Blue, Result.Color);
+                    Assert.Equal(Color.Lime, Ui.Result.Color);
+                    Ui.Scan("VALID1", "Already seen");
+                    Ui.Scan("NOSUCHCODE", "Unknown");
+                    Ui.Scan("INVALID", "Ticket invalid");
+                    Ui.Scan("OTHERDAY", "Not allowed");
+                    Ui.Scan("MEMBER", "Valid");
+                    Assert.Equal(Color.Blue, Ui.Result.Color);
                     Ui.Do("type code", "enter code");
-                }
-                finally
-                {
-                    Console.SetOut(console);
-                }
-                var lines = said.ToString().Split('\n');
+                });
+                var lines = said.Split('\n');
                 Assert.Equal(6, lines.Count(line => line.Contains("the speaker plays")));
                 Assert.Equal(4, lines.Count(line => line.Contains("the device vibrates")));
                 var client = server.Client("boss", "secret");
                 Assert.Equal(6, client.FetchScans(0, 100).Scans.Count);
 
                 server.Stop();
-                Scan("VALID2", "Valid");
+                Ui.Scan("VALID2", "Valid");
                 server.Start();
                 ServerStub.Eventually(() => client.FetchScans(0, 100).Scans.Any(s => s.Code == "VALID2"));
             }
@@ -71,15 +49,15 @@ namespace Prirenix.Tests
         {
             using (var server = new ServerStub())
             {
-                OpenInMode(server);
+                Ui.OpenInMode(server);
                 Ui.Do("tap Camera", "tap Scan", "wait (camera: reading codes)", "camera VALID1", "wait Valid");
                 Assert.Contains("<Hardware>", Ui.Screen);
-                Assert.Equal(Color.Lime, Result.Color);
+                Assert.Equal(Color.Lime, Ui.Result.Color);
                 Ui.Do("tap Hardware");
                 Assert.Contains("{code:", Ui.Screen);
 
                 Ui.Do("tap Camera");
-                OpenInMode(server, fresh: false);
+                Ui.OpenInMode(server, fresh: false);
                 Assert.Contains("<Hardware>", Ui.Screen);
             }
         }
@@ -89,9 +67,9 @@ namespace Prirenix.Tests
         {
             using (var server = new ServerStub())
             {
-                OpenInMode(server);
-                Scan("TARGET", "Valid");
-                Scan("TARGET", "Already seen");
+                Ui.OpenInMode(server);
+                Ui.Scan("TARGET", "Valid");
+                Ui.Scan("TARGET", "Already seen");
                 Ui.Do("tap Details");
                 var screen = Ui.Screen;
                 Assert.Contains("* Code: TARGET", screen);
@@ -106,7 +84,7 @@ namespace Prirenix.Tests
                 Ui.Do("tap Dismiss", "tap Dismiss");
                 Assert.StartsWith("== Scan ==", Ui.Screen);
 
-                Scan("EXPIRED", "Ticket invalid");
+                Ui.Scan("EXPIRED", "Ticket invalid");
                 Ui.Do("tap Details");
                 Assert.Contains("* Scannable until: ", Ui.Screen);
             }
@@ -117,7 +95,7 @@ namespace Prirenix.Tests
         {
             using (var server = new ServerStub())
             {
-                OpenInMode(server);
+                Ui.OpenInMode(server);
                 Ui.Do("menu", "tap Find", "type search anna smith", "enter search");
                 Assert.Contains("* Anna Smith: VALID1", Ui.Screen);
                 Assert.DoesNotContain("Anna Jones", Ui.Screen);

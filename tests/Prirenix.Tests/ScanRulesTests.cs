@@ -54,10 +54,9 @@ namespace Prirenix.Tests
         public void TimeSlotProductOutsideItsSlotIsAllowedOnlyWhenSlotsAreIgnored()
         {
             var configuration = TestData.NewConfiguration();
-            var now = DateTime.Now.TimeOfDay;
             var slot = configuration.GetProduct("p-slot").TimeSlot;
-            slot.Start = TimeSpan.FromHours((now.Hours + 2) % 24).ToString(@"hh\:mm");
-            slot.End = TimeSpan.FromHours((now.Hours + 3) % 24).ToString(@"hh\:mm");
+            slot.Start = TestData.HoursFromNow(2);
+            slot.End = TestData.HoursFromNow(3);
             var slotted = TestData.NewOperation(configuration);
             var ticket = slotted.FindTicket("SLOT");
             var session = slotted.Configuration.GetSession("s-1");

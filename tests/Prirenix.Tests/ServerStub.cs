@@ -26,9 +26,10 @@ namespace Prirenix.Tests
         {
             var data = TestData.Load();
             data["configuration"]["Uid"] = Uid;
-            edit?.Invoke(data);
             file = Path.Combine(Globals.DataDir, Uid + ".json");
             File.WriteAllText(file, data.ToString());
+            if (edit != null)
+                Edit(edit);
 
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
@@ -52,6 +53,14 @@ namespace Prirenix.Tests
             if (line == null || !line.StartsWith("Listening"))
                 throw new InvalidOperationException("The server stand-in did not start: " + line);
             new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Changes the server's data file; the server takes it at its next request.</summary>
+        public void Edit(Action<JObject> edit)
+        {
+            var data = JObject.Parse(File.ReadAllText(file));
+            edit(data);
+            File.WriteAllText(file, data.ToString());
         }
 
         /// <summary>A client of this server, as a device logged in as the given user.</summary>

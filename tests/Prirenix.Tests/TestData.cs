@@ -27,6 +27,10 @@ namespace Prirenix.Tests
 
         public static JObject Load() => JObject.Parse(File.ReadAllText(DataFile));
 
+        /// <summary>The time of day some hours from now, as a time slot gives it.</summary>
+        public static string HoursFromNow(int hours) =>
+            TimeSpan.FromHours((DateTime.Now.Hour + hours) % 24).ToString(@"hh\:mm");
+
         public static Configuration NewConfiguration(JObject data = null)
         {
             var configuration = (data ?? Load())["configuration"].ToObject<Configuration>();

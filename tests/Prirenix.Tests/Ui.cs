@@ -3,6 +3,7 @@ using System.IO;
 using Prirenix.Core;
 using Prirenix.Host;
 using Prirenix.Mobile;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Prirenix.Tests
@@ -28,12 +29,46 @@ namespace Prirenix.Tests
         {
             foreach (var command in commands)
             {
-                Assert.Null(Program.Execute(command));
+                var error = Program.Execute(command);
+                Assert.True(error == null, command + ": " + error);
                 while (Program.Platform.RunOne(200)) { }
             }
         }
 
         public static string Screen => Program.Screen();
+
+        /// <summary>The server's operation open at Saturday's north entrance, as anna unless said.</summary>
+        public static void OpenInMode(ServerStub server, bool fresh = true, string username = "anna", string password = "letmein")
+        {
+            Start(fresh);
+            if (fresh)
+                new OperationManager().ImportOperation(server.Client(username, password), progress => { }).Dispose();
+            Start(fresh: false);
+            Do("tap Test Festival", "type username " + username, "type password " + password, "tap Log in", "wait <Start>",
+                "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
+        }
+
+        public static ScanResult Result =>
+            ((ScanPageBase)((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage).Result;
+
+        /// <summary>What the device's stand-ins say on the console while the action runs.</summary>
+        public static string Said(Action action)
+        {
+            var console = Console.Out;
+            var said = new StringWriter();
+            Console.SetOut(said);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return said.ToString();
+        }
+
+        public static void Scan(string code, string shows) => Do("type code " + code, "enter code", "wait " + shows);
 
         public static string Address(ServerStub server, string username) =>
             server.Address.Replace("http://", "http://" + username + "@");
