@@ -20,8 +20,12 @@ namespace Prirenix.Tests
                 Ui.Do("menu");
                 Assert.Contains("Session (session): Saturday of Saturday", Ui.Screen);
                 Assert.DoesNotContain("Ignore time slots", Ui.Screen);
+                Ui.Do("tap Operations", "answer No");
+                Assert.Contains("Session: Saturday", Ui.Screen);
+                Ui.Do("menu", "tap Operations", "answer Yes", "wait * Test Festival");
 
-                Ui.OpenInMode(server, fresh: false, username: "boss", password: "secret");
+                Ui.Do("tap Test Festival", "type username boss", "type password secret", "tap Log in", "wait <Start>",
+                    "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
                 Ui.Scan("SLOT", "Not allowed");
                 Ui.Do("menu");
                 Assert.Contains("Session (session): Saturday of Saturday | Sunday", Ui.Screen);
@@ -34,10 +38,6 @@ namespace Prirenix.Tests
 
                 Ui.Do("menu", "pick session Saturday", "pick entrance Main - North", "toggle Ignore time slots", "tap Scan");
                 Ui.Scan("SLOT", "Valid");
-
-                Ui.Do("menu", "tap Operations", "answer No");
-                Assert.Contains("Session: Saturday", Ui.Screen);
-                Ui.Do("menu", "tap Operations", "answer Yes", "wait * Test Festival");
             }
         }
 
