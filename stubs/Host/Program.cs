@@ -3,7 +3,6 @@
 // change, and hands each command line to the views the way a renderer hands input.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -108,8 +107,13 @@ namespace Prirenix.Host
                         (view as SearchBar)?.OnSearchButtonPressed();
                     });
                 case "pick":
-                    return Named<Picker>(name, picker => picker.SelectedItem =
-                        picker.ItemsSource.Cast<object>().First(item => item.ToString() == text));
+                    var found = false;
+                    return Named<Picker>(name, picker =>
+                    {
+                        var item = picker.ItemsSource.Cast<object>().FirstOrDefault(i => i.ToString() == text);
+                        if (found = item != null)
+                            picker.SelectedItem = item;
+                    }) ?? (found ? null : "No item " + text);
                 case "tap":
                     return Run(taps, rest);
                 case "toggle":
