@@ -294,26 +294,27 @@ namespace Prirenix.Host
 
         static void Describe(Page page, Element view, List<string> lines)
         {
-            var name = page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(f => f.GetValue(page) == view)?.Name;
+            // The x:Name, read from the page's generated field, for the views that show it.
+            string Name() => page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(f => f.GetValue(page) == view)?.Name;
             switch (view)
             {
                 case Label label when !string.IsNullOrEmpty(label.Text):
                     lines.Add(label.Text);
                     break;
                 case Entry entry:
-                    lines.Add(string.Format("{{{0}: {1}}}", name, entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text ?? "(" + entry.Placeholder + ")"));
+                    lines.Add(string.Format("{{{0}: {1}}}", Name(), entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text ?? "(" + entry.Placeholder + ")"));
                     break;
                 case SearchBar search:
-                    lines.Add(string.Format("{{{0}: {1}}}", name, search.Text ?? "(" + search.Placeholder + ")"));
+                    lines.Add(string.Format("{{{0}: {1}}}", Name(), search.Text ?? "(" + search.Placeholder + ")"));
                     break;
                 case Button button:
                     Add(lines, taps, "<" + button.Text + (button.IsEnabled ? ">" : " (off)>"), button.Text, () => ((IButtonController)button).SendClicked());
                     break;
                 case Picker picker:
-                    lines.Add(string.Format("{0} ({1}): {2} of {3}", picker.Title, name, picker.SelectedItem ?? "-", string.Join(" | ", picker.ItemsSource?.Cast<object>() ?? new object[0])));
+                    lines.Add(string.Format("{0} ({1}): {2} of {3}", picker.Title, Name(), picker.SelectedItem ?? "-", string.Join(" | ", picker.ItemsSource?.Cast<object>() ?? new object[0])));
                     break;
                 case Switch toggle:
-                    var beside = ((Layout<View>)toggle.Parent).Children.OfType<Label>().FirstOrDefault()?.Text ?? name;
+                    var beside = ((Layout<View>)toggle.Parent).Children.OfType<Label>().FirstOrDefault()?.Text ?? Name();
                     Add(lines, toggles, (toggle.IsToggled ? "[x] " : "[ ] ") + beside, beside, () => toggle.IsToggled = !toggle.IsToggled);
                     break;
                 case ProgressBar progress:

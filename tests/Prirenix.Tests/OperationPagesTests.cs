@@ -54,7 +54,7 @@ namespace Prirenix.Tests
         public void OpenStoredOperationOnlineOfflineAndByItsAddress()
         {
             var server = new ServerStub();
-            Ui.Start();
+            Ui.FreshData();
             Import(server).Dispose();
             Ui.Start(fresh: false);
             Ui.Do("tap Test Festival", "type password wrong", "tap Log in", "wait Wrong user name");
@@ -78,7 +78,7 @@ namespace Prirenix.Tests
         {
             using (var server = new ServerStub())
             {
-                Ui.Start();
+                Ui.FreshData();
                 Import(server).Dispose();
                 Ui.Start(fresh: false);
                 Ui.Do("tap Delete Test Festival");
@@ -95,7 +95,7 @@ namespace Prirenix.Tests
         {
             using (var server = new ServerStub())
             {
-                Ui.Start();
+                Ui.FreshData();
                 Import(server).Dispose();
                 Ui.Start(fresh: false);
                 Ui.Do("tap Test Festival", "type password letmein", "tap Log in", "wait <Start>");

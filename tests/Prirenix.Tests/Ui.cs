@@ -14,14 +14,19 @@ namespace Prirenix.Tests
     /// </summary>
     public static class Ui
     {
-        /// <summary>Starts the app on a data folder of its own, with the hardware scanner chosen.</summary>
+        /// <summary>A data folder of its own for the app, with the hardware scanner chosen.</summary>
+        public static void FreshData()
+        {
+            Globals.DataDir = Path.Combine(Path.GetTempPath(), "prirenix-ui-" + Guid.NewGuid().ToString("N"));
+            Globals.Initialize();
+            Plugin.Settings.CrossSettings.FilePath = Path.Combine(Globals.DataDir, "settings.json");
+        }
+
+        /// <summary>Starts the app, on a fresh data folder unless said.</summary>
         public static void Start(bool fresh = true)
         {
             if (fresh)
-            {
-                Globals.DataDir = Path.Combine(Path.GetTempPath(), "prirenix-ui-" + Guid.NewGuid().ToString("N"));
-                Plugin.Settings.CrossSettings.FilePath = Path.Combine(Globals.DataDir, "settings.json");
-            }
+                FreshData();
             Program.Start(new BaseSecurityChecker());
         }
 
@@ -40,9 +45,11 @@ namespace Prirenix.Tests
         /// <summary>The server's operation open at Saturday's north entrance, as anna unless said.</summary>
         public static void OpenInMode(ServerStub server, bool fresh = true, string username = "anna", string password = "letmein")
         {
-            Start(fresh);
             if (fresh)
+            {
+                FreshData();
                 new OperationManager().ImportOperation(server.Client(username, password), progress => { }).Dispose();
+            }
             Start(fresh: false);
             Do("tap Test Festival", "type username " + username, "type password " + password, "tap Log in", "wait <Start>",
                 "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
