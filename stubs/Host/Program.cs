@@ -16,6 +16,7 @@ namespace Prirenix.Host
     public class Program
     {
         public static Platform Platform;
+        public static SecurityChecker Device;
         static readonly List<AlertArguments> alerts = new List<AlertArguments>();
         static readonly Dictionary<string, Action> taps = new Dictionary<string, Action>();
         static readonly Dictionary<string, Action> toggles = new Dictionary<string, Action>();
@@ -31,7 +32,7 @@ namespace Prirenix.Host
 
         public static void Main(string[] args)
         {
-            Start(new BaseSecurityChecker());
+            Start(secure: !args.Contains("--insecure"));
             Print(shown = Screen());
             var done = false;
             new Thread(() =>
@@ -55,15 +56,16 @@ namespace Prirenix.Host
             }
         }
 
-        /// <summary>What MainActivity does: the version, the security checker, then the app.</summary>
-        public static App Start(BaseSecurityChecker security)
+        /// <summary>What MainActivity does: the version, the security checker, then the app. An
+        /// insecure device has neither a lock screen nor encryption.</summary>
+        public static App Start(bool secure = true)
         {
             Platform = Platform.Init();
             alerts.Clear();
             appeared.Clear();
             rendered.Clear();
             App.Version = typeof(App).Assembly.GetName().Version.ToString();
-            App.Security = security;
+            App.Security = Device = new SecurityChecker { ScreenLock = secure, Encryption = secure };
             var app = new App();
             Application.Current = app;
             return app;
@@ -138,8 +140,12 @@ namespace Prirenix.Host
                     return Back();
                 case "wait":
                     return Wait(rest);
+                case "secure":
+                    Device.ScreenLock = Device.Encryption = true;
+                    Console.WriteLine("(the device now has a lock screen and encrypted storage)");
+                    return null;
                 default:
-                    return "Commands: show, type NAME TEXT, enter NAME, tap TEXT, pick NAME ITEM, toggle TEXT, camera CODE, menu, back, answer BUTTON, wait TEXT, quit";
+                    return "Commands: show, type NAME TEXT, enter NAME, tap TEXT, pick NAME ITEM, toggle TEXT, camera CODE, menu, back, answer BUTTON, wait TEXT, secure, quit";
             }
         }
 

@@ -1,22 +1,15 @@
 using Prirenix.Host;
-using Prirenix.Mobile;
 using Xunit;
 
 namespace Prirenix.Tests
 {
     public class HostTests
     {
-        class Checker : BaseSecurityChecker
-        {
-            public bool Secure;
-            public override bool IsSecure => Secure;
-        }
-
         [Fact]
         public void StartShowsTheOperationsList()
         {
             TestData.Load();
-            Program.Start(new BaseSecurityChecker());
+            Program.Start();
             var screen = Program.Screen();
             Assert.StartsWith("== Operations ==", screen);
             Assert.Contains("[Add]", screen);
@@ -26,13 +19,12 @@ namespace Prirenix.Tests
         public void InsecureDeviceShowsTheSecurityPageUntilItIsSecure()
         {
             TestData.Load();
-            var checker = new Checker();
-            Program.Start(checker);
+            Program.Start(secure: false);
             Assert.StartsWith("== Device not secure ==", Program.Screen());
             Assert.Null(Program.Execute("tap Try again"));
             Assert.StartsWith("== Device not secure ==", Program.Screen());
 
-            checker.Secure = true;
+            Assert.Null(Program.Execute("secure"));
             Assert.Null(Program.Execute("tap Try again"));
             Assert.StartsWith("== Operations ==", Program.Screen());
         }

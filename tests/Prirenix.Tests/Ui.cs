@@ -27,7 +27,7 @@ namespace Prirenix.Tests
         {
             if (fresh)
                 FreshData();
-            Program.Start(new BaseSecurityChecker());
+            Program.Start();
         }
 
         public static void Do(params string[] commands)
