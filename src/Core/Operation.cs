@@ -79,6 +79,7 @@ namespace Prirenix.Core
 
 		protected SQLiteConnection db;
 		private object logoutLock = new object();
+		private bool loggingOut;
 
 		public Operation()
 		{
@@ -172,7 +173,7 @@ namespace Prirenix.Core
 		public static Operation Open(string uid)
 		{
 			using (var database = new SQLiteConnection(FormatFilename(uid), false)) {
-				var operation = database.Table<Operation>().First();
+				var operation = database.Table<Operation>().FirstOrDefault();
 				if (operation == null) {
 					throw new OperationError();
 				}
@@ -432,6 +433,7 @@ namespace Prirenix.Core
 
 				scanThread.Abort();
 				scanThread.Join();
+				scanned.Dispose();
 			}
 
 			// A null response covers timeout, network failure and any other exception in the scan
@@ -646,11 +648,13 @@ namespace Prirenix.Core
 			//       event once even if two syncer raise an event. This is to debounce multiple
 			//       calls by different syncers.
 			lock (logoutLock) {
-				// Once StopSync has cleared the list, further calls do nothing.
-				if (Syncers.Count > 0) {
+				// Once a logout is queued, or StopSync has cleared the list, further calls do nothing.
+				if (Syncers.Count > 0 && !loggingOut) {
+					loggingOut = true;
 					// NOTE: The stopping of Syncers should be done outside of lock, inside another thread.
 					ThreadPool.QueueUserWorkItem(state => {
 						StopSync();
+						loggingOut = false;
 						if (Logout != null) {
 							Logout(this, new EventArgs());
 						}

@@ -213,7 +213,7 @@ namespace Prirenix.Core
                 using (var fileStream = new FileStream(filename, FileMode.Create))
                 {
                     // A missing length is reported by the server as -1. In that case totalLength
-                    // stays at 0.
+                    // stays at 0 and no progress is reported.
                     if (response.ContentLength > 0)
                         totalLength = response.ContentLength;
 
@@ -223,7 +223,8 @@ namespace Prirenix.Core
                     while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         fileStream.Write(buffer, 0, bytesRead);
-                        progressCallback((double)fileStream.Length / totalLength);
+                        if (totalLength > 0)
+                            progressCallback((double)fileStream.Length / totalLength);
                     }
                 }
             }

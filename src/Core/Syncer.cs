@@ -128,7 +128,7 @@ namespace Prirenix.Core
           CanPush.Set();
           // Joins in 10 ms steps, re-signalling each time, since a worker may start waiting again
           // after one signal.
-          if (thread.Join(10)) {
+          if (thread == null || thread.Join(10)) {
             break;
           }
         }
@@ -145,9 +145,6 @@ namespace Prirenix.Core
           ok = true;
         } catch (SQLiteException e) {
           HandleError(e);
-          // A database failure is reported and then rethrown, ending this thread.
-          throw;
-        } catch (WebException) {
         } catch (Exception e) {
           HandleError(e);
         } finally {
@@ -194,7 +191,6 @@ namespace Prirenix.Core
         try {
           response = Operation.PushScans(Server);
           ok = true;
-        } catch (WebException) {
         } catch (Exception e) {
           HandleError(e);
         } finally {
@@ -221,7 +217,6 @@ namespace Prirenix.Core
         try {
           response = Operation.PullTickets(Server);
           ok = true;
-        } catch (WebException) {
         } catch (Exception e) {
           HandleError(e);
         } finally {
@@ -276,6 +271,7 @@ namespace Prirenix.Core
             // A 401 here logs the user out; Logout has no null check.
             Logout(this, new EventArgs());
           }
+          HandleError(e);
         } catch (Exception e) {
           HandleError(e);
         } finally {

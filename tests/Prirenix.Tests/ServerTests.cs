@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Prirenix.Core;
@@ -56,6 +58,11 @@ namespace Prirenix.Tests
                 var reopened = Operation.Open(server.Uid);
                 Assert.True(reopened.Configuration.GetUser("anna").IsPasswordValid("letmein"));
                 Assert.Equal(server.Address, reopened.GetMasterServer().Uri);
+
+                var empty = Guid.NewGuid().ToString("N");
+                using (var database = new SQLite.SQLiteConnection(Operation.FormatFilename(empty), false))
+                    database.CreateTable<Operation>();
+                Assert.Throws<OperationError>(() => Operation.Open(empty));
             }
         }
 
@@ -120,6 +127,28 @@ namespace Prirenix.Tests
 
                 Assert.Equal("Saturday late", Operation.Open(server.Uid).Configuration.GetSession("s-1").Name);
                 Assert.Contains(server.Client("boss", "secret").FetchScans(0, 10).Scans, s => s.Uid == local.Uid);
+            }
+        }
+
+        [Fact]
+        public void SyncReportsErrorsAndGoesOn()
+        {
+            using (var server = new ServerStub())
+            {
+                var operation = LocalCopy(server, "anna", "letmein");
+                var other = server.Client("boss", "secret").Scan(Guid.NewGuid().ToString("N"), "VALID1",
+                    operation.Configuration.GetSession("s-1"), operation.Configuration.GetEntrance("e-north"), false);
+                var reported = new ConcurrentQueue<Exception>();
+                operation.SyncError += reported.Enqueue;
+                operation.Db.Execute("DROP TABLE Scan");
+                operation.StartSync();
+                ServerStub.Eventually(() => reported.Any(e => e is SQLite.SQLiteException && e.StackTrace.Contains(nameof(Operation.PullScans))));
+                operation.Db.CreateTable<Scan>();
+                ServerStub.Eventually(() => operation.Db.Table<Scan>().Where(s => s.Uid == other.Scan.Uid).Count() == 1);
+
+                server.Stop();
+                ServerStub.Eventually(() => reported.Any(e => e is WebException));
+                operation.Dispose();
             }
         }
 
