@@ -44,16 +44,20 @@ namespace Prirenix.Mobile
         public string LastSynced { get { return (string)GetValue(LastSyncedProperty); } }
 
         /// <summary>
-        /// Called from the StatsBase worker thread, so these SetValue calls run off the main
-        /// thread.
+        /// Called from the StatsBase worker thread, so the pending scans are counted there and the
+        /// SetValue calls run on the main thread.
         /// </summary>
         public void Update()
         {
-            SetValue(HostProperty, Syncer.Server.Host);
-            SetValue(OnlineStatusProperty, Syncer.IsOnline ? "Online" : "Offline");
-            SetValue(PendingScansProperty, Syncer.Operation.GetUnsyncedScans(Syncer.Server));
-            // "G" gives short date plus long time in the current culture.
-            SetValue(LastSyncedProperty, Syncer.Server.LastSynced.ToString("G"));
+            var pendingScans = Syncer.Operation.GetUnsyncedScans(Syncer.Server);
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                SetValue(HostProperty, Syncer.Server.Host);
+                SetValue(OnlineStatusProperty, Syncer.IsOnline ? "Online" : "Offline");
+                SetValue(PendingScansProperty, pendingScans);
+                // "G" gives short date plus long time in the current culture.
+                SetValue(LastSyncedProperty, Syncer.Server.LastSynced.ToString("G"));
+            });
         }
     }
 
@@ -92,7 +96,7 @@ namespace Prirenix.Mobile
 
         protected override void UpdateStats()
         {
-            SetValue(LastTicketProperty, Operation.LastPulledTicket);
+            Device.BeginInvokeOnMainThread(() => SetValue(LastTicketProperty, Operation.LastPulledTicket));
 
             foreach (var syncer in syncers)
             {

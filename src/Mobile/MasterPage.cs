@@ -133,11 +133,26 @@ namespace Prirenix.Mobile
         }
 
         /// <summary>
-        /// Assumes the parent is always a MasterDetailPage; any other parent throws here.
+        /// Listens to the MasterDetailPage that holds this page, and stops when it is taken out.
         /// </summary>
         protected override void OnParentSet()
         {
-            ((MasterDetailPage)Parent).IsPresentedChanged += OnPresentedChanged;
+            base.OnParentSet();
+            var parent = Parent as MasterDetailPage;
+            if (parent != null)
+            {
+                parent.IsPresentedChanged += OnPresentedChanged;
+            }
+        }
+
+        protected override void OnPropertyChanging(string propertyName = null)
+        {
+            base.OnPropertyChanging(propertyName);
+            var parent = Parent as MasterDetailPage;
+            if (propertyName == nameof(Parent) && parent != null)
+            {
+                parent.IsPresentedChanged -= OnPresentedChanged;
+            }
         }
 
         public string Version => App.Version;

@@ -150,12 +150,11 @@ namespace Prirenix.Mobile
             {
                 var scan = Operation.ScanCode(code, Session, Operation.User, Entrance, IgnoreTimeSlots && Operation.User.IsManager);
                 var result = new ScanResult(scan);
-                // Result is set from the pool thread, so its bindings update off the main thread;
-                // feedback and flash are deferred to the main thread below.
-                Result = result;
 
+                // Result, feedback and flash are set on the main thread, where the bound views are.
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    Result = result;
                     result.Feedback();
                     OnScanResult(result);
                     IsEnabled = true;

@@ -130,15 +130,19 @@ namespace Prirenix.Mobile
                 feedback = ".Valid.wav";
             }
 
-            // Added before playing, so the end handler of any player can also dispose this one.
+            // Added before playing, so DisposePlayers can also stop this one.
             Players.Add(player);
             player.Load(ResourceLoader.GetEmbeddedResourceStream(Assembly.GetExecutingAssembly(), feedback));
             player.PlaybackEnded += (sender, e) =>
             {
-                // Disposal is moved to the main thread so the shared list is only changed there.
+                // Disposal is moved to the main thread so the shared list is only changed there. Only
+                // this player is disposed, unless DisposePlayers already did.
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    DisposePlayers();
+                    if (Players.Remove(player))
+                    {
+                        player.Dispose();
+                    }
                 });
             };
 

@@ -133,6 +133,8 @@ namespace Prirenix.Mobile
                 // Results that arrive while analysis is off are dropped.
                 if (zxing.IsAnalyzing)
                 {
+                    // Switched off here, so the same code on the next frames isn't taken again.
+                    zxing.IsAnalyzing = false;
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         StopScanning();

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Prirenix.Tests
@@ -83,9 +84,13 @@ namespace Prirenix.Tests
                 server.Stop();
                 Ui.Do("menu", "tap Scan");
                 Ui.Scan("VALID1", "Valid");
-                Ui.Do("menu", "tap Health", "wait Offline", "wait Pending scans: 1");
+                Ui.Do("menu", "tap Health");
+                var rows = Ui.Current.FindByName<ListView>("servers").ItemsSource.Cast<BindableObject>();
+                var offMainThread = Ui.ChangesOffMainThread(rows.Append(Ui.Current).ToArray());
+                Ui.Do("wait Offline", "wait Pending scans: 1");
                 server.Start();
                 Ui.Do("wait Pending scans: 0");
+                Assert.Equal(0, offMainThread());
             }
         }
 

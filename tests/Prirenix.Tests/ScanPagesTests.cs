@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Prirenix.Core;
+using Prirenix.Host;
 using Prirenix.Mobile;
 using Xamarin.Forms;
 using Xunit;
@@ -18,6 +19,7 @@ namespace Prirenix.Tests
             using (var server = new ServerStub())
             {
                 Ui.OpenInMode(server);
+                var offMainThread = Ui.ChangesOffMainThread(Ui.Current);
                 var said = Ui.Said(() =>
                 {
                     Ui.Scan("VALID1", "Valid");
@@ -36,6 +38,7 @@ namespace Prirenix.Tests
                 Assert.Equal(4, lines.Count(line => line.Contains("the device vibrates")));
                 var client = server.Client("boss", "secret");
                 Assert.Equal(6, client.FetchScans(0, 100).Scans.Count);
+                Assert.Equal(0, offMainThread());
 
                 server.Stop();
                 Ui.Scan("VALID2", "Valid");
@@ -50,7 +53,11 @@ namespace Prirenix.Tests
             using (var server = new ServerStub())
             {
                 Ui.OpenInMode(server);
-                Ui.Do("tap Camera", "tap Scan", "wait (camera: reading codes)", "camera VALID1", "wait Valid");
+                Ui.Do("tap Camera", "tap Scan", "wait (camera: reading codes)");
+                // The next frame sees the code again before the main thread takes the first.
+                Assert.Null(Program.Execute("camera VALID1"));
+                Assert.NotNull(Program.Execute("camera VALID1"));
+                Ui.Do("wait Valid");
                 Assert.Contains("<Hardware>", Ui.Screen);
                 Assert.Equal(Color.Lime, Ui.Result.Color);
                 Ui.Do("tap Hardware");

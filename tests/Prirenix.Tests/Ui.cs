@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Prirenix.Core;
 using Prirenix.Host;
 using Prirenix.Mobile;
@@ -55,8 +56,19 @@ namespace Prirenix.Tests
                 "pick session Saturday", "pick entrance Main - North", "tap Start", "wait Entrance: Main - North");
         }
 
-        public static ScanResult Result =>
-            ((ScanPageBase)((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage).Result;
+        public static Page Current => ((NavigationPage)((MasterDetailPage)Application.Current.MainPage).Detail).CurrentPage;
+
+        public static ScanResult Result => ((ScanPageBase)Current).Result;
+
+        /// <summary>Counts the property changes of the given objects that come off the main thread,
+        /// where the device's views can't follow them.</summary>
+        public static Func<int> ChangesOffMainThread(params BindableObject[] objects)
+        {
+            var count = 0;
+            foreach (var item in objects)
+                item.PropertyChanged += (sender, e) => { if (Device.IsInvokeRequired) Interlocked.Increment(ref count); };
+            return () => count;
+        }
 
         /// <summary>What the device's stand-ins say on the console while the action runs.</summary>
         public static string Said(Action action)

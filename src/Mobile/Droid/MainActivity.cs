@@ -17,14 +17,15 @@ namespace Prirenix.Mobile.Droid
         {
             Context context = global::Android.App.Application.Context;
 
+            // The toolbar resource is set before the base OnCreate, which sets up the action bar with it.
+            Xamarin.Forms.Platform.Android.FormsAppCompatActivity.ToolbarResource = Resource.Layout.toolbar;
             base.OnCreate(savedInstanceState);
 
             // Flag 0 requests only basic package info, which is enough for the version name.
             App.Version = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName;
 
-            // Forms must be initialised before the toolbar resource and before the app is loaded.
+            // Forms must be initialised before the app is loaded.
             Forms.Init(this, savedInstanceState);
-            Xamarin.Forms.Platform.Android.FormsAppCompatActivity.ToolbarResource = Resource.Layout.toolbar;
             // Set before LoadApplication so the core can run security checks as soon as it starts.
             App.Security = new SecurityChecker(this);
             LoadApplication(new App());
