@@ -130,21 +130,27 @@ namespace Prirenix.Mobile
             // Totals cover only the toggled groups. With none toggled, HasSelection is false and
             // both totals come from an empty list.
             List<EntranceGroup> result = Stats.Where(g => g.IsToggled).Select(g => g.EntranceGroup).ToList();
-            HasSelection = result.Count > 0;
-            TotalScanned = Operation.GetTotalScanned(Session, result);
-            TotalSold = Operation.GetTotalSold(Session, result);
-            // Guards against dividing by zero when nothing is sold. The 1.0 forces floating-point
-            // division: 150 scanned of 600 sold gives 0.25 and a Percentage of 25.0, where integer
-            // division would give 0.
-            if (TotalSold > 0)
+            var totalScanned = Operation.GetTotalScanned(Session, result);
+            var totalSold = Operation.GetTotalSold(Session, result);
+            // The bound totals are set on the main thread.
+            Device.BeginInvokeOnMainThread(() =>
             {
-                PercentageFactor = 1.0 * TotalScanned / TotalSold;
-            }
-            else
-            {
-                PercentageFactor = 0.0;
-            }
-            Percentage = 100.0 * PercentageFactor;
+                HasSelection = result.Count > 0;
+                TotalScanned = totalScanned;
+                TotalSold = totalSold;
+                // Guards against dividing by zero when nothing is sold. The 1.0 forces floating-point
+                // division: 150 scanned of 600 sold gives 0.25 and a Percentage of 25.0, where integer
+                // division would give 0.
+                if (TotalSold > 0)
+                {
+                    PercentageFactor = 1.0 * TotalScanned / TotalSold;
+                }
+                else
+                {
+                    PercentageFactor = 0.0;
+                }
+                Percentage = 100.0 * PercentageFactor;
+            });
         }
     }
 }

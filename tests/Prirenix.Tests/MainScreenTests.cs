@@ -51,7 +51,9 @@ namespace Prirenix.Tests
                 Ui.Scan("VALID1", "Valid");
                 Ui.Do("menu", "pick entrance Side - East", "tap Scan");
                 Ui.Scan("VALID2", "Valid");
-                Ui.Do("menu", "tap Stats", "wait Total sold: 6");
+                Ui.Do("menu", "tap Stats");
+                var offMainThread = Ui.ChangesOffMainThread(Ui.Current);
+                Ui.Do("wait Total sold: 6");
                 var screen = Ui.Screen;
                 Assert.Contains("Session: Saturday", screen);
                 Assert.Contains("Main\r\nSold: 6".Replace("\r\n", Environment.NewLine), screen);
@@ -65,6 +67,7 @@ namespace Prirenix.Tests
                 Ui.Do("toggle Main", "wait Total sold: 5");
                 Assert.Contains("Total scanned: 1", Ui.Screen);
                 Assert.Contains("Percentage: 20.0 %", Ui.Screen);
+                Assert.Equal(0, offMainThread());
             }
         }
 
