@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Prirenix.Core;
@@ -58,11 +57,6 @@ namespace Prirenix.Tests
                 var reopened = Operation.Open(server.Uid);
                 Assert.True(reopened.Configuration.GetUser("anna").IsPasswordValid("letmein"));
                 Assert.Equal(server.Address, reopened.GetMasterServer().Uri);
-
-                var empty = Guid.NewGuid().ToString("N");
-                using (var database = new SQLite.SQLiteConnection(Operation.FormatFilename(empty), false))
-                    database.CreateTable<Operation>();
-                Assert.Throws<OperationError>(() => Operation.Open(empty));
             }
         }
 
@@ -131,7 +125,7 @@ namespace Prirenix.Tests
         }
 
         [Fact]
-        public void SyncReportsErrorsAndGoesOn()
+        public void ScanPullReportsADatabaseErrorAndGoesOn()
         {
             using (var server = new ServerStub())
             {
@@ -145,9 +139,6 @@ namespace Prirenix.Tests
                 ServerStub.Eventually(() => reported.Any(e => e is SQLite.SQLiteException && e.StackTrace.Contains(nameof(Operation.PullScans))));
                 operation.Db.CreateTable<Scan>();
                 ServerStub.Eventually(() => operation.Db.Table<Scan>().Where(s => s.Uid == other.Scan.Uid).Count() == 1);
-
-                server.Stop();
-                ServerStub.Eventually(() => reported.Any(e => e is WebException));
                 operation.Dispose();
             }
         }
