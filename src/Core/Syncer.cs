@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Threading;
-using SQLite;
 
 namespace Prirenix.Core
 {
@@ -143,8 +142,6 @@ namespace Prirenix.Core
         try {
           response = Operation.PullScans(Server);
           ok = true;
-        } catch (SQLiteException e) {
-          HandleError(e);
         } catch (Exception e) {
           HandleError(e);
         } finally {
