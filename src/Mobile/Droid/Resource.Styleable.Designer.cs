@@ -1049,26 +1049,6 @@ namespace Prirenix.Mobile.Droid {
             private Styleable() {
             }
         }
-        
-        public class Xml {
-            
-            public const int image_share_filepaths = 2131755008;
-            
-            public const int standalone_badge = 2131755009;
-            
-            public const int standalone_badge_gravity_bottom_end = 2131755010;
-            
-            public const int standalone_badge_gravity_bottom_start = 2131755011;
-            
-            public const int standalone_badge_gravity_top_start = 2131755012;
-            
-            static Xml() {
-                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-            }
-            
-            private Xml() {
-            }
-        }
     }
 }
 #pragma warning restore 1591
