@@ -309,14 +309,13 @@ namespace Prirenix.Core
 			}
 			var args = new List<object>();
 			var sql = new StringBuilder("SELECT * from Ticket WHERE");
-			// Despite its name, the flag is true after the first term, so terms are joined with
-			// AND.
-			bool first = false;
+			// Terms are joined with AND.
+			bool afterFirst = false;
 			foreach(var term in terms) {
-				if (first) {
+				if (afterFirst) {
 					sql.AppendLine("AND");
 				} else {
-					first = true;
+					afterFirst = true;
 				}
 				// Each term is matched as a substring against name, email and code and exactly
 				// against OrderId; terms ["ann", "42"] give 8 arguments.
@@ -342,12 +341,12 @@ namespace Prirenix.Core
 
 		public List<Scan> FindScans(Ticket ticket, Session session)
 		{
-			var _query = Db.Table<Scan>().Where(s => s.TicketUid == ticket.Uid);
+			var query = Db.Table<Scan>().Where(s => s.TicketUid == ticket.Uid);
 			if (session != null) {
-				_query = _query.Where(s => s.SessionUid == session.Uid);
+				query = query.Where(s => s.SessionUid == session.Uid);
 			}
 			// Newest scans come first.
-			var scans = _query.OrderByDescending(s => s.Sequence).ToList();
+			var scans = query.OrderByDescending(s => s.Sequence).ToList();
 			foreach (var scan in scans) {
 				scan.Ticket = ticket;
 				scan.Session = session;
@@ -551,17 +550,17 @@ namespace Prirenix.Core
 			if (scans.Count == 0) {
 				return 0;
 			}
-			var except = new List<Scan>();
+			var toPush = new List<Scan>();
 			foreach (var scan in scans) {
 				// Scans that came from this server are not sent back to it, but the cursor below
 				// still moves past them.
 				if (scan.SourceServerId != server.Id) {
-					except.Add(scan);
+					toPush.Add(scan);
 				}
 			}
 			PushResponse response = null;
-			if (except.Count > 0) {
-				response = server.PushScans(except);
+			if (toPush.Count > 0) {
+				response = server.PushScans(toPush);
 			}
 			lock (server) {
 				// The cursor moves to the last scan read, including skipped ones, so a batch made

@@ -63,14 +63,14 @@ namespace Prirenix.Mobile
         {
             base.OnParentSet();
 
-            Element dom = Parent;
+            Element element = Parent;
             // Walks up to the enclosing Page. If there is none, no page events are attached.
-            while (dom != null && !(dom is Page))
+            while (element != null && !(element is Page))
             {
-                dom = dom.Parent;
+                element = element.Parent;
             }
 
-            Page page = dom as Page;
+            Page page = element as Page;
             if (page != null)
             {
                 // Removing the handlers before adding them keeps them attached once, because

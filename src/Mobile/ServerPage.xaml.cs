@@ -22,7 +22,7 @@ namespace Prirenix.Mobile
 
         protected OperationManager Manager { get; set; }
         #endregion
-        #region ContructorsDestructors
+        #region Constructors
 
         public ServerPage()
         {
