@@ -472,9 +472,7 @@ namespace Prirenix.Core
 				// and nothing new is inserted or pushed.
 				var existingScan = Db.Table<Scan>().Where(s => s.Uid == scan.Uid).SingleOrDefault();
 				if (existingScan != null) {
-					// Return early
-					scan = existingScan;
-					return scan;
+					return existingScan;
 				}
 				// A server response normally carries its result; only scans without one are judged
 				// locally.
@@ -624,7 +622,7 @@ namespace Prirenix.Core
 			var sql = string.Format(sqlTemplate, placeholdersCsv);
 			var args = new List<object>();
 			args.Add(session.Uid);
-			args.AddRange(groups.Select(g => (object)g.Uid));
+			args.AddRange(groups.Select(g => g.Uid));
 			return Db.CreateCommand(sql, args.ToArray()).ExecuteScalar<int>();
 		}
 

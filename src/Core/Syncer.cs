@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 
@@ -110,7 +111,7 @@ namespace Prirenix.Core
     /// </summary>
     public void Stop()
     {
-      var threads = new System.Collections.Generic.List<Thread>();
+      var threads = new List<Thread>();
       threads.Add(configurationThread);
       threads.Add(scanThread);
       threads.Add(ticketThread);

@@ -23,11 +23,11 @@ namespace Prirenix.Mobile
             SeparatorVisibility = Xamarin.Forms.SeparatorVisibility.None;
 
             ItemTapped += (sender, e) =>
-            {if (TappedCommand != null)
-                    TappedCommand?.Execute(e.Item);
-            // Clearing the selection also stops the selection highlight from staying visible.
-            SelectedItem = null;
-        };
+            {
+                TappedCommand?.Execute(e.Item);
+                // Clearing the selection also stops the selection highlight from staying visible.
+                SelectedItem = null;
+            };
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Prirenix.Mobile
                 {
                     // Device.OnPlatform(iOS, Android, WinPhone): waits 500 ms only on Android,
                     // before inserting beneath the pushed scanner.
-                    System.Threading.Thread.Sleep(Device.OnPlatform(0, 500, 0));
+                    Thread.Sleep(Device.OnPlatform(0, 500, 0));
 
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -143,7 +143,7 @@ namespace Prirenix.Mobile
             {
                 Operation = Prirenix.Core.Operation.Open(info.Uid);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 DisplayError("Operation file error", "Couldn't open this operation.");
                 return;

@@ -67,7 +67,7 @@ namespace Prirenix.Mobile
                 }
                 catch (KeyNotFoundException)
                 {
-                    return Scan.Result.ToString();
+                    return Scan.Result;
                 }
             }
         }

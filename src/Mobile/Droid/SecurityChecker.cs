@@ -26,7 +26,7 @@ namespace Prirenix.Mobile.Droid
 				var keyguardManager = (KeyguardManager)activity.GetSystemService(Context.KeyguardService);
 				// True only when a PIN, pattern or password guards the lock screen;
 				// swipe-to-unlock does not count.
-				return keyguardManager.IsKeyguardSecure ? true : false;
+				return keyguardManager.IsKeyguardSecure;
             }
         }
 
