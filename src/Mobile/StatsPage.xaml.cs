@@ -57,7 +57,6 @@ namespace Prirenix.Mobile
             get { return (double)GetValue(PercentageProperty); }
             set { SetValue(PercentageProperty, value); }
         }
-        protected int Interval = 5000;
         protected List<EntranceGroupStats> Stats = new List<EntranceGroupStats>();
         public StatsPage()
         {
